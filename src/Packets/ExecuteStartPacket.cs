@@ -1,0 +1,10 @@
+using ProtoBuf;
+
+namespace Downed
+{
+    [ProtoContract]
+    public class ExecuteStartPacket
+    {
+        [ProtoMember(1)] public long TargetEntityId { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using ProtoBuf;
+
+namespace Downed
+{
+    [ProtoContract]
+    public class GiveUpPacket
+    {
+    }
+}
