@@ -3,7 +3,8 @@ using System.Collections.Generic;
 
 namespace Downed;
 
-[ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
+// SkipConstructor: protobuf-net leaves out default values such as false, which the initializers would turn back to true
+[ProtoContract(ImplicitFields = ImplicitFields.AllPublic, SkipConstructor = true)]
 public class DownedConfig
 {
     // duration before downed player dies, default 5 minutes
