@@ -32,8 +32,11 @@ namespace Vintagestory.API.Common.Entities
         {
             if (!Alive) return;
             Alive = false;
-            if (this is EntityPlayer player) player.DiedAtDays = World.Calendar.TotalDays;
             World.Logger.Notification("{0} died", GetName());
+            if (this is not EntityPlayer player) return;
+            player.DiedAtDays = World.Calendar.TotalDays;
+            double hours = player.RevivableIngameHoursLeft();
+            if (hours > 0) World.Logger.Notification("{0} can be revived for {1} hours", GetName(), hours);
         }
 
         public void TeleportToDouble(double x, double y, double z, Action onTeleported = null)
