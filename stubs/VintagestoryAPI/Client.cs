@@ -10,9 +10,9 @@ namespace Vintagestory.API.Client
     public delegate void ChatLineDelegate(int groupId, ref string message, ref EnumHandling handled);
     public delegate void EntityActionDelegate(EnumEntityAction action, bool on, ref EnumHandling handled);
 
-    public enum EnumCameraMode { FirstPerson, Overhead, ThirdPerson }
+    public enum EnumCameraMode { FirstPerson, Overhead }
     public enum EnumDialogArea { CenterTop }
-    public enum EnumMouseButton { None, Left, Right }
+    public enum EnumMouseButton { None, Right }
     public enum EnumTextOrientation { Center }
     public enum GlKeys { LShift = 1, RShift, LControl, RControl, LAlt, RAlt, E = 20, G = 22, M = 28 }
     public enum HotkeyType { CharacterControls, GUIOrOtherControls }
@@ -74,7 +74,7 @@ namespace Vintagestory.API.Client
         HotKey GetHotKeyByCode(string toggleKeyCombinationCode);
     }
 
-    public class MouseButtonState { public bool Left, Right; }
+    public class MouseButtonState { public bool Right; }
 
     public class KeyCombination
     {
@@ -139,8 +139,7 @@ namespace Vintagestory.API.Client
 
     public class ElementBounds
     {
-        public double X, Y, Width, Height;
-        public static ElementBounds Fixed(double x, double y, double width, double height) => new ElementBounds { X = x, Y = y, Width = width, Height = height };
+        public static ElementBounds Fixed(double x, double y, double width, double height) => new ElementBounds();
         public ElementBounds WithAlignment(EnumDialogArea area) => this;
     }
 

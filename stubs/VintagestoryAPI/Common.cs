@@ -23,8 +23,8 @@ namespace Vintagestory.API.Common
     public enum EnumDamageType { Heal, PiercingAttack, BluntAttack }
     public enum EnumDespawnReason { Death }
     public enum EnumEntityAction { Forward, Backward, Left, Right, Jump, Sprint, Sneak, FloorSit, Glide, LeftMouseDown, RightMouseDown, InWorldLeftMouseDown, InWorldRightMouseDown }
-    public enum EnumHandInteract { None, HeldItemInteract }
-    public enum EnumHandling { PassThrough, Handled, PreventDefault, PreventSubsequent }
+    public enum EnumHandInteract { None }
+    public enum EnumHandling { PassThrough, Handled, PreventSubsequent }
     public enum EnumItemUseCancelReason { Interrupted }
     public enum EnumMountAngleMode { FixateYaw }
     public enum EnumParticleModel { Cube }

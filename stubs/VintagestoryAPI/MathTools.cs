@@ -12,10 +12,9 @@ namespace Vintagestory.API.MathTools
     public class BlockFacing
     {
         public int Index;
-        public int NormalX, NormalY, NormalZ;
-        private BlockFacing(int index, int x, int y, int z) { Index = index; NormalX = x; NormalY = y; NormalZ = z; }
-        public static readonly BlockFacing NORTH = new BlockFacing(0, 0, 0, -1), EAST = new BlockFacing(1, 1, 0, 0),
-            SOUTH = new BlockFacing(2, 0, 0, 1), WEST = new BlockFacing(3, -1, 0, 0), UP = new BlockFacing(4, 0, 1, 0), DOWN = new BlockFacing(5, 0, -1, 0);
+        private BlockFacing(int index) { Index = index; }
+        public static readonly BlockFacing NORTH = new BlockFacing(0), EAST = new BlockFacing(1), SOUTH = new BlockFacing(2),
+            WEST = new BlockFacing(3), UP = new BlockFacing(4), DOWN = new BlockFacing(5);
         public static readonly BlockFacing[] ALLFACES = { NORTH, EAST, SOUTH, WEST, UP, DOWN };
     }
 
