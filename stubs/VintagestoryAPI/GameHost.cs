@@ -194,7 +194,7 @@ namespace Vintagestory.Host
         public void SetControl(string name, EnumEntityAction action, bool on) { foreach (EntityPlayer e in AllCopies(name)) e.Controls[action] = on; }
         public void SetKeys(string name, bool down, params GlKeys[] keys) { foreach (GlKeys key in keys) Client(name).KeyboardKeyState[(int)key] = down; }
         public void SetRightMouse(string name, bool down) => Client(name).MouseButton.Right = down;
-        public void Give(string name, CollectibleObject item) { foreach (EntityPlayer e in AllCopies(name)) e.RightHandItemSlot.Itemstack = item == null ? null : new ItemStack(item); }
+        public void Give(string name, CollectibleObject item) { foreach (EntityPlayer e in AllCopies(name)) e.RightHandItemSlot.Itemstack = new ItemStack(item); }
         public void SetCamera(string name, EnumCameraMode mode) => ((GamePlayer)Client(name).GameWorld.Player).CameraMode = mode;
 
         public void Look(string name, string target)

@@ -261,7 +261,11 @@ namespace Vintagestory.Host
             => hotkeys[hotkeyCode] = new HotKey { Code = hotkeyCode, Name = name, CurrentMapping = new KeyCombination { KeyCode = (int)key, Ctrl = ctrlPressed, Shift = shiftPressed } };
         public void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler) => hotkeys[hotkeyCode].Handler = handler;
         public HotKey GetHotKeyByCode(string toggleKeyCombinationCode) => hotkeys.TryGetValue(toggleKeyCombinationCode, out HotKey hotkey) ? hotkey : null;
-        public bool PressHotKey(string code) => GetHotKeyByCode(code).Handler(GetHotKeyByCode(code).CurrentMapping);
+        public bool PressHotKey(string code)
+        {
+            HotKey hotkey = GetHotKeyByCode(code);
+            return hotkey.Handler(hotkey.CurrentMapping);
+        }
 
         public DefaultShaderUniforms ShaderUniforms { get; } = new DefaultShaderUniforms();
         public PerceptionEffects PerceptionEffects { get; } = new PerceptionEffects();

@@ -89,20 +89,10 @@ public class DownedTests
         Assert.Empty(Bars(host, "Alice").Bars);
     }
 
-    private static GameHost DownedBobInAlicesSight()
-    {
-        GameHost host = Harness.StartWith(null, "Alice", "Bob");
-        host.Damage("Bob", 100);
-        host.Give("Alice", host.Item("bandage-clean"));
-        host.Look("Alice", "Bob");
-        host.Tick(100);
-        return host;
-    }
-
     [Fact]
     public void SneakingStillWithAHealingItemRevives()
     {
-        using GameHost host = DownedBobInAlicesSight();
+        using GameHost host = Harness.DownedBobInAlicesSight(null, "bandage-clean");
         host.SetControl("Alice", EnumEntityAction.Sneak, true);
         host.UseItem("Alice");
         Assert.False(host.Downed("Bob").IsDowned);
@@ -113,7 +103,7 @@ public class DownedTests
     [Fact]
     public void HealingWithoutSneakingOrWhileMovingRevivesNobody()
     {
-        using GameHost host = DownedBobInAlicesSight();
+        using GameHost host = Harness.DownedBobInAlicesSight(null, "bandage-clean");
         host.UseItem("Alice");
         Assert.True(host.Downed("Bob").IsDowned);
         host.SetControl("Alice", EnumEntityAction.Sneak, true);

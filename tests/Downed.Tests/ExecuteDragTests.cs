@@ -10,23 +10,13 @@ namespace Downed.Tests;
 // Jobs 6 and 7: executing and dragging a downed player, from the client's input.
 public class ExecuteDragTests
 {
-    private static GameHost DownedBob(string config, string aliceHolds)
-    {
-        GameHost host = Harness.StartWith(config, "Alice", "Bob");
-        host.Damage("Bob", 100);
-        if (aliceHolds != null) host.Give("Alice", host.Item(aliceHolds));
-        host.Look("Alice", "Bob");
-        host.Tick(100);
-        return host;
-    }
-
     private static void HoldExecute(GameHost host, bool down) => host.SetKeys("Alice", down, GlKeys.LShift, GlKeys.E);
     private static bool Flag(GameHost host, string name, string flag) => host.Player(name).WatchedAttributes.GetBool(flag);
 
     [Fact]
     public void HoldingShiftEWithAWeaponExecutes()
     {
-        using GameHost host = DownedBob("{ \"ExecuteHoldSeconds\": 1, \"ExecuteBloodExplosion\": true }", "knife-generic-flint");
+        using GameHost host = Harness.DownedBobInAlicesSight("{ \"ExecuteHoldSeconds\": 1, \"ExecuteBloodExplosion\": true }", "knife-generic-flint");
         HoldExecute(host, true);
         host.Ticks(3);
         Assert.Equal(0.3f, Assert.Single(host.Client("Alice").GetModSystem<ModSystemProgressBar>().Bars).Progress, 3);
@@ -53,7 +43,7 @@ public class ExecuteDragTests
     [Fact]
     public void ReleasingEarlyOrTakingDamageCancelsTheExecution()
     {
-        using GameHost host = DownedBob("{ \"ExecuteHoldSeconds\": 1 }", "knife-generic-flint");
+        using GameHost host = Harness.DownedBobInAlicesSight("{ \"ExecuteHoldSeconds\": 1 }", "knife-generic-flint");
         HoldExecute(host, true);
         host.Ticks(3);
         HoldExecute(host, false);
@@ -74,7 +64,7 @@ public class ExecuteDragTests
     [Fact]
     public void NoWeaponOrOutOfRangeStartsNothing()
     {
-        using GameHost host = DownedBob(null, "bandage-clean");
+        using GameHost host = Harness.DownedBobInAlicesSight(null, "bandage-clean");
         HoldExecute(host, true);
         host.Ticks(3);
         Assert.False(Flag(host, "Alice", "executing"));
@@ -87,7 +77,7 @@ public class ExecuteDragTests
 
     private static GameHost DraggingAlice()
     {
-        GameHost host = DownedBob("{ \"DragHoldSeconds\": 0.5 }", null);
+        GameHost host = Harness.DownedBobInAlicesSight("{ \"DragHoldSeconds\": 0.5 }", null);
         host.SetRightMouse("Alice", true);
         host.Ticks(6);
         return host;
@@ -143,7 +133,7 @@ public class ExecuteDragTests
     [Fact]
     public void AHeldItemStopsTheDragFromStarting()
     {
-        using GameHost host = DownedBob("{ \"DragHoldSeconds\": 0.5 }", "bandage-clean");
+        using GameHost host = Harness.DownedBobInAlicesSight("{ \"DragHoldSeconds\": 0.5 }", "bandage-clean");
         host.SetRightMouse("Alice", true);
         host.Ticks(6);
         Assert.Null(host.Player("Bob").MountedOn);

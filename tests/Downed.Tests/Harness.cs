@@ -26,6 +26,17 @@ public static class Harness
         return host;
     }
 
+    // Bob downed by damage, Alice holding the item (or nothing) and looking at him.
+    public static GameHost DownedBobInAlicesSight(string config, string aliceHolds)
+    {
+        GameHost host = StartWith(config, "Alice", "Bob");
+        host.Damage("Bob", 100);
+        if (aliceHolds != null) host.Give("Alice", host.Item(aliceHolds));
+        host.Look("Alice", "Bob");
+        host.Tick(100);
+        return host;
+    }
+
     public static void Ticks(this GameHost host, int count, int ms = 100)
     {
         for (int i = 0; i < count; i++) host.Tick(ms);
