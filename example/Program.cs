@@ -11,6 +11,7 @@ using Vintagestory.Host;
 
 string[] names = args.Length > 0 ? args : new[] { "Alice" };
 using var host = new GameHost(typeof(DownedModSystem).Assembly, AppContext.BaseDirectory, Path.GetFullPath("config")) { Echo = true };
+host.Output.ForEach(Console.WriteLine);
 foreach (string name in names) host.Join(name);
 
 var lines = new ConcurrentQueue<string>();

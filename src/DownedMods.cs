@@ -474,9 +474,9 @@ namespace Downed
                 Config = loaded;
                 api.StoreModConfig(Config, ConfigFilename); // fills in any new defaults
             }
-            catch
+            catch (Exception e)
             {
-                api.StoreModConfig(Config, ConfigFilename);
+                api.Logger.Error("Could not read {0}, using the defaults and leaving the file as it is: {1}", ConfigFilename, e.Message);
             }
         }
 

@@ -62,6 +62,19 @@ public class ExecuteDragTests
     }
 
     [Fact]
+    public void AnExecutionEndedPastTheCommitPointFreesTheExecutionersView()
+    {
+        using GameHost host = Harness.DownedBobInAlicesSight("{ \"ExecuteHoldSeconds\": 1 }", "knife-generic-flint");
+        HoldExecute(host, true);
+        host.Ticks(7);
+        host.Chat("Alice", "/downed revive Bob");
+        host.Ticks(5);
+        Assert.Empty(host.Client("Alice").GetModSystem<ModSystemProgressBar>().Bars);
+        Assert.Null(host.ClientCopy("Alice", "Alice").BodyYawLimits);
+        Assert.Null(host.ClientCopy("Alice", "Alice").HeadYawLimits);
+    }
+
+    [Fact]
     public void NoWeaponOrOutOfRangeStartsNothing()
     {
         using GameHost host = Harness.DownedBobInAlicesSight(null, "bandage-clean");

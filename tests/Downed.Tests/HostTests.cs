@@ -25,11 +25,12 @@ public class HostTests
     }
 
     [Fact]
-    public void ABrokenConfigIsReplacedWithTheDefaults()
+    public void ABrokenConfigIsReportedAndKept()
     {
         using GameHost host = Harness.Start("{ not json");
         Assert.Equal(300f, host.Server.GetModSystem<DownedModSystem>().Config.DurationSeconds);
-        Assert.Contains("\"DurationSeconds\": 300.0", File.ReadAllText(Path.Combine(host.ConfigFolder, "downed.json")));
+        Assert.Equal("{ not json", File.ReadAllText(Path.Combine(host.ConfigFolder, "downed.json")));
+        Assert.Contains(host.Output, l => l.StartsWith("[server] Error: Could not read downed.json"));
     }
 
     [Fact]

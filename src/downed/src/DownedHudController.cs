@@ -166,6 +166,8 @@ public class DownedHudController
         executeHeldSeconds = 0f;
         executeConfirmed = false;
         RemoveExecuteBar();
+        var player = capi.World.Player?.Entity;
+        if (player != null) player.BodyYawLimits = player.HeadYawLimits = null;
     }
 
     private EntityPlayer GetExecuteTarget()
