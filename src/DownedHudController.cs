@@ -134,8 +134,7 @@ public class DownedHudController
         if (player.Controls.FloorSitting) player.Controls.FloorSitting = false;
         if (player.Controls.Sneak) player.Controls.Sneak = false;
 
-        float yaw = ((ITreeAttribute)player.WatchedAttributes)
-            .GetFloat("executeYaw", player.BodyYaw);
+        float yaw = player.WatchedAttributes.GetFloat("executeYaw", player.BodyYaw);
         player.BodyYaw = yaw;
         player.BodyYawLimits = new AngleConstraint(yaw, 0);
         player.HeadYawLimits = new AngleConstraint(yaw, 0);
@@ -220,7 +219,7 @@ public class DownedHudController
     {
         var player = capi.World.Player?.Entity;
         if (player == null) return false;
-        if (((ITreeAttribute)player.WatchedAttributes).GetBool("executing"))
+        if (player.WatchedAttributes.GetBool("executing"))
         {
             executeConfirmed = true;
             return false;
@@ -252,7 +251,7 @@ public class DownedHudController
         if (player == null) return;
 
         bool emptyHanded = player.RightHandItemSlot?.Empty ?? true;
-        if (((ITreeAttribute) player.WatchedAttributes).GetBool("downed") || !capi.Input.MouseButton.Right || !emptyHanded)
+        if (player.WatchedAttributes.GetBool("downed") || !capi.Input.MouseButton.Right || !emptyHanded)
         {
             CancelDrag();
             return;
@@ -310,7 +309,7 @@ public class DownedHudController
     {
         var target = capi.World.Player?.CurrentEntitySelection?.Entity as EntityPlayer;
         if (target == null || !IsValidDragTarget(target)) return null;
-        return ((ITreeAttribute) target.WatchedAttributes).GetBool("dragged") ? null : target;
+        return target.WatchedAttributes.GetBool("dragged") ? null : target;
     }
 
     /// Stays valid while the target is already being dragged, so the client keeps holding the grab.
@@ -456,7 +455,7 @@ public class DownedHudController
         if (!downed) return;
         var player = capi.World.Player?.Entity;
         if (player == null) return;
-        int secondsLeft = ((ITreeAttribute) player.WatchedAttributes).GetInt("downedSecondsLeft");
+        int secondsLeft = player.WatchedAttributes.GetInt("downedSecondsLeft");
         hud.SetSecondsLeft(secondsLeft);
     }
 
@@ -505,7 +504,7 @@ public class DownedHudController
                 closedMapElements.Add(gui);
                 debug.DoClose();
             }
-            else if (gui is HudElementCoordinates or Vintagestory.GameContent.GuiDialogWorldMap)
+            else if (gui is HudElementCoordinates or GuiDialogWorldMap)
             {
                 closedMapElements.Add(gui);
                 gui.TryClose();

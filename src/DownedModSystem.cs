@@ -203,13 +203,13 @@ namespace Downed
 
         private void OnGiveUpPacket(IServerPlayer fromPlayer, GiveUpPacket packet)
         {
-            (fromPlayer.Entity as Entity)?.GetBehavior<EntityBehaviorDowned>()?.GiveUp();
+            fromPlayer.Entity?.GetBehavior<EntityBehaviorDowned>()?.GiveUp();
         }
 
         private void OnExecuteStartPacket(IServerPlayer fromPlayer, ExecuteStartPacket packet)
         {
             Entity target = sapi?.World.GetEntityById(packet.TargetEntityId);
-            Entity attacker = fromPlayer.Entity as Entity;
+            Entity attacker = fromPlayer.Entity;
             var bh = attacker?.GetBehavior<EntityBehaviorDowned>();
             if (bh == null) return;
 
@@ -218,13 +218,13 @@ namespace Downed
 
         private void OnExecuteStopPacket(IServerPlayer fromPlayer, ExecuteStopPacket packet)
         {
-            (fromPlayer.Entity as Entity)?.GetBehavior<EntityBehaviorDowned>()?.CancelExecute();
+            fromPlayer.Entity?.GetBehavior<EntityBehaviorDowned>()?.CancelExecute();
         }
 
         private void OnDragStartPacket(IServerPlayer fromPlayer, DragStartPacket packet)
         {
             Entity target = sapi?.World.GetEntityById(packet.TargetEntityId);
-            Entity dragger = fromPlayer.Entity as Entity;
+            Entity dragger = fromPlayer.Entity;
             var bh = dragger?.GetBehavior<EntityBehaviorDowned>();
             if (bh == null) return;
 
@@ -233,7 +233,7 @@ namespace Downed
 
         private void OnDragStopPacket(IServerPlayer fromPlayer, DragStopPacket packet)
         {
-            (fromPlayer.Entity as Entity)?.GetBehavior<EntityBehaviorDowned>()?.StopDrag();
+            fromPlayer.Entity?.GetBehavior<EntityBehaviorDowned>()?.StopDrag();
         }
 
         private TextCommandResult OnCmdMake(TextCommandCallingArgs args)
@@ -373,7 +373,7 @@ namespace Downed
             if (player == null) return null;
 
             name = player.PlayerName;
-            return (player.Entity as Entity)?.GetBehavior<EntityBehaviorDowned>();
+            return player.Entity?.GetBehavior<EntityBehaviorDowned>();
         }
 
         /// <summary>
@@ -457,8 +457,8 @@ namespace Downed
 
         // cached reflection lookups for Combat Overhaul melee weapons (resolved lazily across all loaded assemblies)
         private bool coMeleeTypesResolved;
-        private System.Type coMeleeWeaponType;
-        private System.Type coMeleeBehaviorType;
+        private Type coMeleeWeaponType;
+        private Type coMeleeBehaviorType;
 
         private void LoadConfig(ICoreAPI api)
         {

@@ -633,7 +633,7 @@ public class EntityBehaviorDowned : EntityBehavior, IMountable
     public void BeginExecute(Entity target)
     {
         if (entity.World.Side != EnumAppSide.Server || isExecuting || IsDowned) return;
-        if (target == null || target == (Entity)entity || !HoldingExecuteWeapon()) return;
+        if (target == null || target == entity || !HoldingExecuteWeapon()) return;
 
         EntityBehaviorDowned behavior = target.GetBehavior<EntityBehaviorDowned>();
         if (behavior == null || !behavior.IsDowned) return;
@@ -792,7 +792,7 @@ public class EntityBehaviorDowned : EntityBehavior, IMountable
         if (entity.World.Side != EnumAppSide.Server || isDragging || IsDowned) return;
         // The dragger's right hand has to be empty.
         if (entity is EntityAgent dragger && dragger.RightHandItemSlot?.Empty == false) return;
-        if (target == null || target == (Entity)entity || target.WatchedAttributes.GetBool("dragged", false)) return;
+        if (target == null || target == entity || target.WatchedAttributes.GetBool("dragged", false)) return;
 
         var behavior = target.GetBehavior<EntityBehaviorDowned>();
         if (behavior == null || !behavior.IsDowned) return;

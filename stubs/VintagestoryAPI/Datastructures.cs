@@ -6,16 +6,9 @@ namespace Vintagestory.API.Datastructures
 {
     public interface IAttribute { }
 
-    public interface ITreeAttribute : IAttribute
-    {
-        bool GetBool(string key, bool defaultValue = false);
-        int GetInt(string key, int defaultValue = 0);
-        float GetFloat(string key, float defaultValue = 0);
-    }
-
     public class JsonObject { }
 
-    public class TreeAttribute : ITreeAttribute
+    public class TreeAttribute
     {
         public readonly Dictionary<string, object> Values = new Dictionary<string, object>();
 
