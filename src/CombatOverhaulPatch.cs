@@ -26,10 +26,10 @@ public static class CombatOverhaulPatch
 
     public static void Apply(ICoreClientAPI api)
     {
-        Assembly[] fragments = AppDomain.CurrentDomain.GetAssemblies()
+        Assembly[] overhaulAssemblies = AppDomain.CurrentDomain.GetAssemblies()
             .Where(assembly => OverhaulAssemblyNames.Contains(assembly.GetName().Name, StringComparer.OrdinalIgnoreCase))
             .ToArray();
-        if (fragments.Length == 0)
+        if (overhaulAssemblies.Length == 0)
         {
             return;
         }
@@ -41,7 +41,7 @@ public static class CombatOverhaulPatch
         var gate = new HarmonyMethod(typeof(CombatOverhaulPatch), nameof(BlockActionsWhileDowned));
         var parameters = new[] { typeof(Entity), typeof(ElementPose), typeof(AnimatorBase) };
 
-        foreach (Assembly assembly in fragments)
+        foreach (Assembly assembly in overhaulAssemblies)
         {
             Type firstPerson = assembly.GetType("CombatOverhaul.Animations.FirstPersonAnimationsBehavior");
             Type thirdPerson = assembly.GetType("CombatOverhaul.Animations.ThirdPersonAnimationsBehavior");

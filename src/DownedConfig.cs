@@ -26,10 +26,10 @@ public class DownedConfig
     // commands a downed player is not allowed to run
     public List<string> CommandBlacklist { get; set; } = new() { ".cp" };
 
-    // how long V must be held to give up
+    // how long the give-up hotkey must be held to give up
     public float GiveUpHoldSeconds { get; set; } = 5f;
 
-    // seconds of holding Left Click to execute a downed target
+    // seconds of holding the execute hotkey to execute a downed target
     public float ExecuteHoldSeconds { get; set; } = 5f;
 
     // max distance from the executioner to the target

@@ -31,7 +31,7 @@ namespace Downed
             }
 
             api.RegisterEntityBehaviorClass("playerdowned", typeof(EntityBehaviorDowned));
-            api.RegisterMountable("downeddrag", GetDragMountable);
+            api.RegisterMountable(DragSeat.ClassName, GetDragMountable);
 
             api.Network.RegisterChannel("downed")
                 .RegisterMessageType(typeof(GiveUpPacket))

@@ -390,7 +390,7 @@ public class EntityBehaviorDowned : EntityBehavior, IMountable
         // Killer: explicit caller (ForceDown) wins, otherwise the damage source cause.
         DownedAudit.Downed(
             entity,
-            attacker != null ? attacker : lastDamageSource?.GetCauseEntity(),
+            attacker ?? lastDamageSource?.GetCauseEntity(),
             lastDamageSource?.Type,
             actorLabel
         );
@@ -677,8 +677,7 @@ public class EntityBehaviorDowned : EntityBehavior, IMountable
 
         double dirX = toTargetX / length;
         double dirZ = toTargetZ / length;
-        double standDistance = ExecuteStandDistance;
-        entity.TeleportToDouble(offsetX - dirX * standDistance, target.Pos.Y, offsetZ - dirZ * standDistance, null);
+        entity.TeleportToDouble(offsetX - dirX * ExecuteStandDistance, target.Pos.Y, offsetZ - dirZ * ExecuteStandDistance, null);
 
         float facingYaw = (float)Math.Atan2(toTargetX, toTargetZ);
         entity.Pos.Yaw = facingYaw;
@@ -1053,7 +1052,7 @@ public class EntityBehaviorDowned : EntityBehavior, IMountable
             new Vec3d(px - 0.15, pos.Y + 0.02, pz - 0.15),
             new Vec3d(px + 0.15, pos.Y + 0.14, pz + 0.15),
             new Vec3f(-0.2f, 0.05f, -0.2f),
-            new Vec3f(BloodParticleInterval, 0.3f, BloodParticleInterval),
+            new Vec3f(0.2f, 0.3f, 0.2f),
             lifeSeconds,
             0.6f,
             0.4f,
